@@ -1,0 +1,365 @@
+using Gecko;
+using Gecko.DOM;
+using Gecko.Events;
+using Gecko.IO;
+using ZalbeLio.Helpers;
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Security.Permissions;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace ZalbeLio.Components.MCWebBrowser
+{
+  [ComVisible(true)]
+  [PermissionSet(SecurityAction.Demand, Name = "FullTrust")]
+  public class MCWebBrowserGecko : Panel
+  {
+    private static int _mInstanceCounter;
+    private bool _mContextMenu;
+    private GeckoWebBrowser _mGeckoWebBrowser;
+    private MimeInputStream _mLastHeaders;
+    private McWebBrowser _mMcWebBrowser;
+    private nsIMemory _mGeckoMemoryManager;
+
+    [Browsable(true)]
+    [Category("Gecko")]
+    public bool ForceUseGecko { get; set; }
+
+    [Category("Gecko")]
+    [Browsable(true)]
+    public string XULRunnerDataPath { get; set; }
+
+    [Category("Gecko")]
+    [Browsable(true)]
+    public int MinimalIEVersionBeforeUseGecko { get; set; }
+
+    [Category("Browser")]
+    [Browsable(true)]
+    public bool IsWebBrowserContextMenuEnabled
+    {
+      get
+      {
+        return this._mContextMenu;
+      }
+      set
+      {
+        this._mContextMenu = value;
+        if (this._mGeckoWebBrowser != null)
+          this._mGeckoWebBrowser.NoDefaultContextMenu = !value;
+        if (this._mMcWebBrowser == null)
+          return;
+        this._mMcWebBrowser.IsWebBrowserContextMenuEnabled = value;
+      }
+    }
+
+    public string DocumentTitle
+    {
+      get
+      {
+        if (this._GetBrowserEngine() == BrowserEngine.Gecko)
+          return this._mGeckoWebBrowser.DocumentTitle;
+        return this._mMcWebBrowser.DocumentTitle;
+      }
+    }
+
+    public BrowserEngine BrowserEngine
+    {
+      get
+      {
+        if (!this.ForceUseGecko && this.IsMinimumIEVersionAvailable())
+          return BrowserEngine.InternetExplorer;
+        if (File.Exists(Path.Combine(this.GetXULRunnerDataPath(), "xul.dll")))
+          return BrowserEngine.Gecko;
+        if (this.GeckoMissing != null)
+          this.GeckoMissing((object) this, this.GetXULRunnerDataPath());
+        return BrowserEngine.None;
+      }
+    }
+
+    public event ProcessCommandEvent OnProcessCommand;
+
+    public event WebBrowserNavigateErrorEventHandler NavigateError;
+
+    public event WebBrowserProgressChangedEventHandler ProgressChanged;
+
+    public event WebBrowserDocumentCompletedEventHandler DocumentCompleted;
+
+    public event GeckoMissingEvent GeckoMissing;
+
+    public MCWebBrowserGecko()
+    {
+      this.ForceUseGecko = false;
+      this.XULRunnerDataPath = ".\\data\\xulrunner\\";
+      this.MinimalIEVersionBeforeUseGecko = 9;
+      Interlocked.Increment(ref MCWebBrowserGecko._mInstanceCounter);
+    }
+
+    public void InitBrowserEngine()
+    {
+      if (this._mGeckoWebBrowser != null)
+      {
+        ((Control) this._mGeckoWebBrowser).Parent = (Control) null;
+        ((Component) this._mGeckoWebBrowser).Dispose();
+        this._mGeckoWebBrowser = (GeckoWebBrowser) null;
+      }
+      if (this._mMcWebBrowser != null)
+      {
+        ((Control) this._mMcWebBrowser).Parent = (Control) null;
+        ((Component) this._mMcWebBrowser).Dispose();
+        this._mMcWebBrowser = (McWebBrowser) null;
+      }
+      switch (this.BrowserEngine)
+      {
+        case BrowserEngine.InternetExplorer:
+          this._mMcWebBrowser = new McWebBrowser();
+          ((Control) this._mMcWebBrowser).Parent = (Control) this;
+          ((Control) this._mMcWebBrowser).Dock = DockStyle.Fill;
+          this._mMcWebBrowser.IsWebBrowserContextMenuEnabled = this.IsWebBrowserContextMenuEnabled;
+          this._mMcWebBrowser.OnProcessCommand += new ProcessCommandEvent(this._mMcWebBrowser_OnProcessCommand);
+          this._mMcWebBrowser.ProgressChanged += new WebBrowserProgressChangedEventHandler(this._mMcWebBrowser_ProgressChanged);
+          this._mMcWebBrowser.NavigateError += new WebBrowserNavigateErrorEventHandler(this._mMcWebBrowser_NavigateError);
+          this._mMcWebBrowser.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(this._mMcWebBrowser_DocumentCompleted);
+          break;
+        case BrowserEngine.Gecko:
+          if (!Xpcom.IsInitialized)
+            Xpcom.Initialize(this.GetXULRunnerDataPath());
+          this._mGeckoWebBrowser = new GeckoWebBrowser();
+          ((Control) this._mGeckoWebBrowser).Parent = (Control) this;
+          ((Control) this._mGeckoWebBrowser).Dock = DockStyle.Fill;
+          this._mGeckoWebBrowser.NoDefaultContextMenu = !this.IsWebBrowserContextMenuEnabled;
+          this.Navigate(string.Empty);
+          this._mGeckoWebBrowser.NavigationError += new EventHandler<GeckoNavigationErrorEventArgs>(this._mGeckoWebBrowser_NavigationError);
+          this._mGeckoWebBrowser.ProgressChanged += new EventHandler<GeckoProgressEventArgs>(this._mGeckoWebBrowser_ProgressChanged);
+          this._mGeckoWebBrowser.DocumentCompleted += new EventHandler<GeckoDocumentCompletedEventArgs>(this._mGeckoWebBrowser_DocumentCompleted);
+          this._mGeckoWebBrowser.NSSError += new EventHandler<GeckoNSSErrorEventArgs>(this._mGeckoWebBrowser_NSSError);
+          ((Control) this._mGeckoWebBrowser).DragEnter += new DragEventHandler(this._mGeckoWebBrowser_DragEnter);
+          ((Control) this._mGeckoWebBrowser).DragDrop += new DragEventHandler(this._mGeckoWebBrowser_DragDrop);
+          this._mGeckoWebBrowser.JavascriptError += new GeckoWebBrowser.JavascriptErrorEventHandler(this._mGeckoWebBrowser_JavascriptError);
+          this._mGeckoWebBrowser.AddMessageEventListener("ProcessCommand", new Action<string>(this._mMcWebBrowser_OnProcessCommand));
+          break;
+      }
+    }
+
+    private void _mGeckoWebBrowser_JavascriptError(object sender, JavascriptErrorEventArgs e)
+    {
+      Debug.WriteLine("JS ERROR: " + e.Message);
+    }
+
+    private void _mGeckoWebBrowser_DragDrop(object sender, DragEventArgs e)
+    {
+      e.Effect = DragDropEffects.None;
+    }
+
+    private void _mGeckoWebBrowser_DragEnter(object sender, DragEventArgs e)
+    {
+      e.Effect = DragDropEffects.None;
+    }
+
+    public void CleanUpMemory()
+    {
+      if (this._GetBrowserEngine() != BrowserEngine.Gecko)
+        return;
+      if (this._mGeckoMemoryManager == null)
+        this._mGeckoMemoryManager = Xpcom.GetService<nsIMemory>("@mozilla.org/xpcom/memory-service;1");
+      this._mGeckoMemoryManager.HeapMinimize(true);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+      if (disposing)
+      {
+        Interlocked.Decrement(ref MCWebBrowserGecko._mInstanceCounter);
+        if (MCWebBrowserGecko._mInstanceCounter == 0)
+        {
+          try
+          {
+            Xpcom.Shutdown();
+          }
+          catch (Exception ex)
+          {
+            Debug.WriteLine("Exception during Gecko shutdown " + ex.Message);
+          }
+        }
+      }
+      base.Dispose(disposing);
+    }
+
+    private void _mGeckoWebBrowser_NSSError(object sender, GeckoNSSErrorEventArgs e)
+    {
+      Debug.WriteLine("NSSERRR " + e.Uri);
+    }
+
+    private void _mGeckoWebBrowser_DocumentCompleted(object sender, GeckoDocumentCompletedEventArgs e)
+    {
+      if (this.DocumentCompleted != null)
+        this.DocumentCompleted((object) this, new WebBrowserDocumentCompletedEventArgs(e.Uri));
+      GeckoElement documentElement = e.Window.Document.DocumentElement;
+      GeckoHtmlHtmlElement htmlElement = (object) documentElement as GeckoHtmlHtmlElement;
+      if (htmlElement != null && htmlElement.InnerHtml.Contains("<body>INVALID OAUTH CREDENTIALS</body>") && this.NavigateError != null)
+      {
+        WebBrowserNavigateErrorEventArgs e1 = new WebBrowserNavigateErrorEventArgs(e.Uri.ToString(), "", 401, false);
+        this.NavigateError((object) this, e1);
+      }
+    }
+
+    private void _mMcWebBrowser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+    {
+      if (this.DocumentCompleted == null)
+        return;
+      this.DocumentCompleted((object) this, e);
+    }
+
+    private void _mGeckoWebBrowser_ProgressChanged(object sender, GeckoProgressEventArgs e)
+    {
+      if (this.ProgressChanged == null)
+        return;
+      this.ProgressChanged((object) this, new WebBrowserProgressChangedEventArgs(e.CurrentProgress, e.MaximumProgress));
+    }
+
+    private void _mMcWebBrowser_ProgressChanged(object sender, WebBrowserProgressChangedEventArgs e)
+    {
+      if (this.ProgressChanged == null)
+        return;
+      this.ProgressChanged((object) this, e);
+    }
+
+    private string GetXULRunnerDataPath()
+    {
+      if (this.XULRunnerDataPath.StartsWith(".\\"))
+        return Path.Combine(HelperFunctions.AppPath, this.XULRunnerDataPath).Replace("\\.\\", "\\");
+      return this.XULRunnerDataPath;
+    }
+
+    private BrowserEngine _GetBrowserEngine()
+    {
+      if (this._mGeckoWebBrowser == null && this._mMcWebBrowser == null)
+        return BrowserEngine.None;
+      if (this._mGeckoWebBrowser != null)
+        return BrowserEngine.Gecko;
+      return BrowserEngine.InternetExplorer;
+    }
+
+    public bool IsMinimumIEVersionAvailable()
+    {
+      using (WebBrowser webBrowser = new WebBrowser())
+        return webBrowser.Version.CompareTo(new Version(this.MinimalIEVersionBeforeUseGecko, 0)) >= 0;
+    }
+
+    public void ProcessCommand(string aCommand)
+    {
+      if (this._GetBrowserEngine() == BrowserEngine.Gecko)
+      {
+        this.Navigate(string.Empty);
+        string html = "<!DOCTYPE html><html><head><script type='text/javascript'>window.onload= function() {var event = new MessageEvent('ProcessCommand',  { data: \"" + aCommand.Replace("{", "\\{").Replace("}", "\\}") + "\" }); document.dispatchEvent (event)}</script></head><body></body></html>";
+        this._mGeckoWebBrowser.LoadHtml(html);
+      }
+      else
+      {
+        if (this._GetBrowserEngine() != BrowserEngine.InternetExplorer)
+          return;
+        this._mMcWebBrowser.DocumentText = string.Format("<script>window.external.ProcessCommand(\"{0}\");</script>", (object) aCommand);
+      }
+    }
+
+    public object InvokeScript(string aScriptName, object[] args)
+    {
+      if (this._GetBrowserEngine() == BrowserEngine.Gecko)
+      {
+        using (AutoJSContext autoJsContext = new AutoJSContext(this._mGeckoWebBrowser.Window.JSContext))
+        {
+          string result = "";
+          if (args == null)
+          {
+            autoJsContext.EvaluateScript(aScriptName + "()", (nsISupports) (object) this._mGeckoWebBrowser.Window.DomWindow, out result);
+            return result;
+          }
+          string str = "";
+          foreach (object obj in args)
+            str = !string.IsNullOrEmpty(str) ? str + ", " + obj : str + ", \"" + obj + "\"";
+          string script = string.Format("{0}({1});", (object) aScriptName, (object) str.Trim(',', ' '));
+          autoJsContext.EvaluateScript(script, (nsISupports) (object) this._mGeckoWebBrowser.Window.DomWindow, out result);
+          return result;
+        }
+      }
+      else
+      {
+        if (this._mMcWebBrowser != null)
+          return this._mMcWebBrowser.InvokeScript(aScriptName, args);
+        return (object) null;
+      }
+    }
+
+    public void InvokeScript(string aScriptName)
+    {
+      this.InvokeScript(aScriptName, (object[]) null);
+    }
+
+    public void Navigate(string urlString)
+    {
+      if (this._GetBrowserEngine() == BrowserEngine.Gecko)
+      {
+        if (string.IsNullOrEmpty(urlString) || urlString.Equals("about:blank"))
+          this._mGeckoWebBrowser.LoadHtml("<!DOCTYPE html>\r\n\t\t\t                     <html><head>\r\n\t\t\t\t\t\t\t    </head><body></body></html>");
+        else
+          this._mGeckoWebBrowser.Navigate(urlString);
+      }
+      else
+        this._mMcWebBrowser.Navigate(urlString);
+    }
+
+    public void Navigate(string urlString, string targetFrameName, byte[] postData, string additionalHeaders)
+    {
+      if (this._GetBrowserEngine() == BrowserEngine.Gecko)
+      {
+        urlString = HelperFunctions.AddParameterToURL(urlString, "callmethod=5");
+        MimeInputStream mimeInputStream = MimeInputStream.Create();
+        this._mLastHeaders = MimeInputStream.Create();
+        foreach (string str in additionalHeaders.Split(new char[1]{ '\n' }))
+        {
+          string[] strArray = str.Split(new char[1]{ ':' }, 2);
+          if (strArray.Length < 2)
+            continue;
+          mimeInputStream.AddHeader(strArray[0].Trim(), strArray[1].Trim());
+          this._mLastHeaders.AddHeader(strArray[0].Trim(), strArray[1].Trim());
+        }
+        this._mGeckoWebBrowser.Navigate(urlString, GeckoLoadFlags.BypassHistory, string.Empty, (MimeInputStream) null, mimeInputStream);
+      }
+      else
+        this._mMcWebBrowser.Navigate(urlString, targetFrameName, postData, additionalHeaders);
+    }
+
+    public void Stop()
+    {
+      if (this._GetBrowserEngine() == BrowserEngine.Gecko)
+        this._mGeckoWebBrowser.Stop();
+      else
+        this._mMcWebBrowser.Stop();
+    }
+
+    private void _mGeckoWebBrowser_NavigationError(object sender, GeckoNavigationErrorEventArgs e)
+    {
+      if (this.NavigateError == null)
+        return;
+      WebBrowserNavigateErrorEventArgs navigationErrorEventArgs = new WebBrowserNavigateErrorEventArgs(e.Uri, "", e.ErrorCode, false);
+      this.NavigateError((object) this, navigationErrorEventArgs);
+    }
+
+    private void _mMcWebBrowser_NavigateError(object sender, WebBrowserNavigateErrorEventArgs e)
+    {
+      if (this.NavigateError == null)
+        return;
+      this.NavigateError((object) this, e);
+    }
+
+    private void _mMcWebBrowser_OnProcessCommand(string aCommand)
+    {
+      if (this.OnProcessCommand == null)
+        return;
+      this.OnProcessCommand(aCommand);
+    }
+  }
+}

@@ -495,7 +495,9 @@ namespace ZalbeLio.Settings
                     if (!Attribute.IsDefined(lProp, typeof(Global)) && globalScope) continue;
                 
                     string lValue = string.Empty;
-                    if (lProp.PropertyType.IsGenericType && lProp.PropertyType.IsSerializable)
+                    if ((lProp.PropertyType.IsGenericType
+                        || (lProp.PropertyType.IsLayoutSequential && !lProp.PropertyType.IsPrimitive))
+                        && lProp.PropertyType.IsSerializable)
                         lValue = lProp.GetValue(this, null).Serialize().ToString();
                     else if (lProp.GetValue(this, null) != null)
                         lValue = lProp.GetValue(this, null).ToString();
@@ -504,7 +506,7 @@ namespace ZalbeLio.Settings
                     var lPropertyName = lProp.Name;
                     if (Attribute.IsDefined(lProp, typeof(IsPublic))) lPropertyName = "Public_" + lPropertyName;
                   
-                    var lCurrentStoredValue = lSettingsKey.GetValue(lPropertyName,null).ToString();
+                    var lCurrentStoredValue = Attribute.IsDefined(lProp, typeof(LargeAttribute)) ? GetString((byte[])lSettingsKey.GetValue(lPropertyName)) : lSettingsKey.GetValue(lPropertyName,null).ToString();
 
                     if ((lProp.Name.StartsWith("ENC_", StringComparison.CurrentCultureIgnoreCase)  /* is encrypted*/
                         || Attribute.IsDefined(lProp, typeof(Encrypted))

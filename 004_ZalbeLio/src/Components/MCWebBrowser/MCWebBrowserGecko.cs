@@ -230,7 +230,7 @@ namespace ZalbeLio.Components.MCWebBrowser
     private string GetXULRunnerDataPath()
     {
       if (this.XULRunnerDataPath.StartsWith(".\\"))
-        return Path.Combine(HelperFunctions.AppPath, this.XULRunnerDataPath).Replace("\\.\\", "\\");
+        return Path.Combine(Theming.Theming.AppPath, this.XULRunnerDataPath).Replace("\\.\\", "\\");
       return this.XULRunnerDataPath;
     }
 

@@ -6,6 +6,7 @@ namespace ZentaVik.General
     using Microsoft.Win32;
 
     using ZalbeLio.Helpers;
+    using ZalbeLio.Components.Theming;
 
     using Properties;
 
@@ -41,7 +42,7 @@ namespace ZentaVik.General
             {
                 // Rebuilt on every read from the helper's data path plus an OpenVPN subfolder;
                 // nothing is cached here.
-                return Path.Combine(HelperFunctions.DataPath, "OpenVPN");
+                return Path.Combine(Theming.DataPath, "OpenVPN");
             }
         }
 

@@ -9,8 +9,6 @@ using System.Configuration.Install;
 using System.ServiceProcess;
 
 using ZalbeLio.Helpers;
-using ZalbeLio.Interfaces;
-using ZalbeLio.UtilityClasses;
 
 #endregion
 

@@ -5,6 +5,7 @@ using Microsoft.Win32;
 using Xunit;
 using ZalbeLio.Components.Theming;
 using ZalbeLio.Helpers;
+using ZalbeLio.Settings;
 using ZentaVik.Communication;
 using ZentaVik.General;
 
@@ -15,6 +16,7 @@ namespace ZentaVik.Tests
     {
         internal static SettingsHolder FreshSettings()
         {
+            RegistrySettingsStorage.PreventAutoLoading = false;
             typeof(SettingsHolder).GetField("_mSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             return SettingsHolder.Settings;
         }

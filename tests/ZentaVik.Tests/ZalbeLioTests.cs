@@ -41,6 +41,7 @@ namespace ZentaVik.Tests
         [Fact]
         public void SavesLoadsExportsAndImportsThroughTheRegistry()
         {
+            RegistrySettingsStorage.PreventAutoLoading = false;
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\ZentaVikTestStore", false);
             var s = new StoreSettings { Name = "n", ENC_Secret = "secret", Machine = 7, Big = new string('x', 3000),
                 Transient = "t", Local = "l", Items = new List<string> { "a", "b" }, Position = new Point(3, 4) };

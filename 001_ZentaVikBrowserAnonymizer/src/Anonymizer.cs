@@ -12,6 +12,7 @@ using System.Text;
 using System.Xml;
 using Fiddler;
 using ZalbeLio.Helpers;
+using ZalbeLio.Components.Theming;
 
 namespace ZentaVik.BrowserAnonymizer
 {
@@ -51,6 +52,8 @@ namespace ZentaVik.BrowserAnonymizer
 
       FiddlerApplication.OnNotification += FiddlerApplication_OnNotification;
       FiddlerApplication.BeforeRequest += FiddlerApplication_BeforeRequest;
+      FiddlerApplication.ResponseHeadersAvailable += FiddlerApplication_ResponseHeadersAvailable;
+      FiddlerApplication.BeforeResponse += FiddlerApplication_BeforeResponse;
 
       IsActive = false;
 
@@ -637,7 +640,7 @@ namespace ZentaVik.BrowserAnonymizer
         foreach (var profile in profiles)
         {
           var result = HelperFunctions.ExecuteProcessAndGetResult(
-            Path.Combine(HelperFunctions.DataPath, @"Tools\certutil.exe"),
+            Path.Combine(Theming.DataPath, @"Tools\certutil.exe"),
             string.Format("-A -d \"{0}\" -i \"{1}\" -n \"ZentaVik 5 CA\" -t \"C,C,C\"", profile, certFile)
             , false);
           Debug.WriteLine(result);
@@ -661,7 +664,7 @@ namespace ZentaVik.BrowserAnonymizer
       foreach (var profile in profiles)
       {
         var result = HelperFunctions.ExecuteProcessAndGetResult(
-            Path.Combine(HelperFunctions.DataPath, @"Tools\certutil.exe"),
+            Path.Combine(Theming.DataPath, @"Tools\certutil.exe"),
             string.Format("-d \"{0}\" -L", profile)
             , false);
         if (result.IndexOf("ZentaVik 5 CA", StringComparison.InvariantCultureIgnoreCase) == -1) return false;
@@ -677,7 +680,7 @@ namespace ZentaVik.BrowserAnonymizer
       foreach (var profile in profiles)
       {
         HelperFunctions.ExecuteProcessAndGetResult(
-           Path.Combine(HelperFunctions.DataPath, @"Tools\certutil.exe"),
+           Path.Combine(Theming.DataPath, @"Tools\certutil.exe"),
            string.Format("-d \"{0}\" -D -n \"ZentaVik 5 CA\" -t \"C,C,C\"", profile)
            , false);
       }

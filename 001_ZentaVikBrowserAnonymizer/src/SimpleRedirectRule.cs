@@ -188,7 +188,7 @@ namespace ZentaVik.BrowserAnonymizer {
 
                             //do the search and replace ...
                             foreach (RedirectReplace rr in this._uriReplaces)
-                                aUriToRedirectTo = rr.DoReplace(tring);
+                                aUriToRedirectTo = rr.DoReplace(aUriToRedirectTo);
 
                             return !aUriToRedirectTo.Equals(tring, StringComparison.CurrentCultureIgnoreCase);
                         }

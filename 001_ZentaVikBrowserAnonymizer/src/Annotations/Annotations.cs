@@ -38,4 +38,11 @@
   [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface, AllowMultiple = false,
     Inherited = true)]
   public sealed class CannotApplyEqualityOperatorAttribute : Attribute {}
+
+  /// <summary>
+  /// Indicates that the marked symbol is used implicitly (e.g. via reflection or data binding),
+  /// so it shall not be reported as unused.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.All, AllowMultiple = false, Inherited = true)]
+  public sealed class UsedImplicitlyAttribute : Attribute { }
 }

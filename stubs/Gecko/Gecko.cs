@@ -43,11 +43,8 @@ namespace Gecko
 
     public static bool IsInitialized { get; private set; }
 
-    internal static string XulRunnerPath { get; private set; }
-
     public static void Initialize(string aXulRunnerPath)
     {
-      XulRunnerPath = aXulRunnerPath;
       IsInitialized = true;
     }
 

@@ -38,7 +38,7 @@ namespace ZentaVik.Tests
 
         public void Dispose()
         {
-            _service.Stop();
+            Assert.True(System.Threading.Tasks.Task.Run(() => _service.Stop()).Wait(15000), "the service did not stop");
         }
 
         static string Post(string request, string body)
@@ -103,6 +103,20 @@ namespace ZentaVik.Tests
         }
 
         [Fact]
+        public void AWrongPasswordEndsTheConnectionWhenTheServiceHandlesDisconnects()
+        {
+            using (var server = new OpenVpnServer())
+            {
+                var connection = Params(server.Port);
+                connection.UserPassword = "wrong";
+                connection.GuiHandlesDisconnects = false;
+                Assert.Equal("true", Post("ConnectToVpnServer", connection));
+                OpenVpnServer.WaitFor(() => Saw("AuthError"));
+                Assert.Equal("\"NoConnection\"", Post("GetConnectionStatus", ""));
+            }
+        }
+
+        [Fact]
         public void LocksWhitelistsAndUnlocksTheInternet()
         {
             Post("LockInternetConnection", "");
@@ -119,12 +133,14 @@ namespace ZentaVik.Tests
         {
             Post("SetTapAdapterMediaStatus", MediaStatus.Connected);
             Post("SetTapAdapterMtu", 1400);
-            Post("CorrectTapProtocollsWithParam", true);
+            // read before the protocols are corrected on a thread of their own: Mono's registry loses a key
+            // that two threads have open at once
             using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4D36E972-E325-11CE-BFC1-08002BE10318}\0042"))
             {
                 Assert.Equal("1", key.GetValue("MediaStatus"));
                 Assert.Equal("1400", key.GetValue("MTU"));
             }
+            Post("CorrectTapProtocollsWithParam", true);
             Assert.Contains(Stubs.Calls(), c => c.StartsWith("netsh interface ip set address name=ZentaVik TAP source=static"));
             OpenVpnServer.WaitFor(() => Stubs.Calls().Contains("netsh winsock reset"), 10);
             using (var ipv6 = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip6\Linkage"))

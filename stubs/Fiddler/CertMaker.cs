@@ -1,6 +1,7 @@
 // STAND-IN for FiddlerCore's CertMaker: a root certificate made with BouncyCastle (Mono lacks
-// CertificateRequest), kept with its private key in the CurrentUser My store; it is trusted when it
-// also stands in the CurrentUser Root store.
+// CertificateRequest) and added to the CurrentUser My store. Mono's store keeps the certificate
+// only, not its private key (HasPrivateKey is false once read back); the stand-in signs nothing
+// with it, as it decrypts no HTTPS. It is trusted when it also stands in the CurrentUser Root store.
 using System;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;

@@ -214,8 +214,9 @@ namespace Fiddler
           else
             Forward(stream, session);
         }
-        catch (IOException ex)
+        catch (Exception ex)
         {
+          // a request it cannot read or serve ends its own connection only
           FiddlerApplication.Notify("Connection closed: " + ex.Message);
         }
       }
@@ -290,7 +291,8 @@ namespace Fiddler
     private static void WriteResponse(Stream stream, Session session)
     {
       session.oResponse.headers.Remove("Transfer-Encoding");
-      session.oResponse["Content-Length"] = session.ResponseBody.Length.ToString();
+      if (session.RequestMethod != "HEAD")
+        session.oResponse["Content-Length"] = session.ResponseBody.Length.ToString();
       session.oResponse["Connection"] = "close";
       var head = session.oResponse.headers.Serialize(string.Format("HTTP/1.1 {0} {1}", session.responseCode, ((HttpStatusCode)session.responseCode)));
       var bytes = Encoding.ASCII.GetBytes(head);
@@ -308,12 +310,7 @@ namespace Fiddler
       }
       catch (SocketException ex)
       {
-        session.utilCreateResponseAndBypassServer();
-        session.responseCode = 502;
-        session.oResponse["Content-Type"] = "text/html; charset=UTF-8";
-        session.utilSetResponseBody(string.Format("Fiddler: the connection to '{0}' failed: {1}", uri.Authority, ex.Message));
-        FiddlerApplication.RaiseBeforeReturningError(session);
-        WriteResponse(client, session);
+        ReturnBadGateway(client, session, uri.Authority, ex);
         return;
       }
 
@@ -330,21 +327,48 @@ namespace Fiddler
         session.responseCode = int.Parse(statusLine.Split(' ')[1]);
         ReadHeaders(server, session.oResponse.headers);
         FiddlerApplication.RaiseResponseHeadersAvailable(session);
-        session.ResponseBody = ReadBody(server, session.oResponse.headers, true);
+        session.ResponseBody = session.RequestMethod == "HEAD" ? new byte[0] : ReadBody(server, session.oResponse.headers, true);
         FiddlerApplication.RaiseBeforeResponse(session);
         WriteResponse(client, session);
       }
     }
 
+    private static void ReturnBadGateway(Stream client, Session session, string authority, SocketException ex)
+    {
+      session.utilCreateResponseAndBypassServer();
+      session.responseCode = 502;
+      session.oResponse["Content-Type"] = "text/html; charset=UTF-8";
+      session.utilSetResponseBody(string.Format("Fiddler: the connection to '{0}' failed: {1}", authority, ex.Message));
+      FiddlerApplication.RaiseBeforeReturningError(session);
+      WriteResponse(client, session);
+    }
+
     private static void Tunnel(Stream client, Session session)
     {
-      var target = session.fullUrl.Substring("http://".Length).Split(':');
-      using (var origin = new TcpClient(target[0], target.Length > 1 ? int.Parse(target[1]) : 443))
+      var authority = session.fullUrl.Substring("http://".Length);
+      var target = authority.Split(':');
+      TcpClient origin;
+      try
+      {
+        origin = new TcpClient(target[0], target.Length > 1 ? int.Parse(target[1]) : 443);
+      }
+      catch (SocketException ex)
+      {
+        ReturnBadGateway(client, session, authority, ex);
+        return;
+      }
+
+      using (origin)
       {
         var server = origin.GetStream();
         var established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\n\r\n");
         client.Write(established, 0, established.Length);
-        var upstream = new Thread(() => { try { client.CopyTo(server); } catch (IOException) { } origin.Client.Shutdown(SocketShutdown.Send); }) { IsBackground = true };
+        var upstream = new Thread(() =>
+        {
+          // either side may have closed the tunnel already: that ends the tunnel, and nothing else
+          try { client.CopyTo(server); } catch (Exception) { }
+          try { origin.Client.Shutdown(SocketShutdown.Send); } catch (Exception) { }
+        }) { IsBackground = true };
         upstream.Start();
         server.CopyTo(client);
       }

@@ -120,6 +120,56 @@ namespace ZentaVik.Tests
         }
 
         [Fact]
+        public void TheProxyOutlivesTunnelsAndWhatItCannotServe()
+        {
+            var target = new TcpListener(IPAddress.Loopback, 0);
+            target.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var connection = target.AcceptTcpClient())
+                        {
+                            var reader = new StreamReader(connection.GetStream());
+                            var head = reader.ReadLine().StartsWith("HEAD");
+                            while (reader.ReadLine() != "") { }
+                            var answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 5\r\n\r\n" + (head ? "" : "hello"));
+                            connection.GetStream().Write(answer, 0, answer.Length);
+                        }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+            var authority = "127.0.0.1:" + ((IPEndPoint)target.LocalEndpoint).Port;
+            // the example, as a process of its own: the test host lets a thread die of an exception that ends the proxy's process
+            var example = new System.Diagnostics.Process { StartInfo = new System.Diagnostics.ProcessStartInfo("mono",
+                "AnonymizerExample.exe \"" + Path.Combine(Stubs.Root, "examples", "AnonymizerExample", "filters.txt") + "\"")
+                { WorkingDirectory = Theming.AppPath, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true } };
+            example.Start();
+            try
+            {
+                while (!example.StandardOutput.ReadLine().Contains("Press Enter")) { }
+                Assert.EndsWith("\r\n\r\nhello", ViaProxy("CONNECT " + authority + " HTTP/1.1\r\n\r\nGET / HTTP/1.1\r\n\r\n"));
+                var head = ViaProxy("HEAD http://" + authority + "/ HTTP/1.1\r\nHost: " + authority + "\r\n\r\n");
+                Assert.Contains("Content-Length: 5", head);
+                Assert.EndsWith("\r\n\r\n", head);
+                target.Stop();
+                Assert.StartsWith("HTTP/1.1 502", ViaProxy("CONNECT " + authority + " HTTP/1.1\r\n\r\n"));
+                Assert.Equal("", ViaProxy("GET / HTTP/1.1\r\n\r\n"));
+                Assert.Contains("has been blocked", ViaProxy("GET http://ads.example.com/banner.gif HTTP/1.1\r\nHost: ads.example.com\r\n\r\n"));
+                example.StandardInput.WriteLine();
+                Assert.True(example.WaitForExit(10000));
+                Assert.Equal(0, example.ExitCode);
+            }
+            finally
+            {
+                if (!example.HasExited)
+                    example.Kill();
+                target.Stop();
+            }
+        }
+
+        [Fact]
         public void TheSystemProxyIsSetWhileProtectedAndRestoredAfter()
         {
             const string settings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";

@@ -303,16 +303,9 @@ namespace Fiddler
     private static void Forward(Stream client, Session session)
     {
       var uri = new Uri(session.fullUrl);
-      TcpClient origin;
-      try
-      {
-        origin = new TcpClient(uri.Host, uri.Port);
-      }
-      catch (SocketException ex)
-      {
-        ReturnBadGateway(client, session, uri.Authority, ex);
+      var origin = Connect(client, session, uri.Host, uri.Port, uri.Authority);
+      if (origin == null)
         return;
-      }
 
       using (origin)
       {
@@ -333,30 +326,35 @@ namespace Fiddler
       }
     }
 
-    private static void ReturnBadGateway(Stream client, Session session, string authority, SocketException ex)
+    /// <summary>
+    /// The connection to the origin server or the tunnel's target; null when it cannot be reached,
+    /// and the client has then been answered with a 502.
+    /// </summary>
+    private static TcpClient Connect(Stream client, Session session, string host, int port, string authority)
     {
-      session.utilCreateResponseAndBypassServer();
-      session.responseCode = 502;
-      session.oResponse["Content-Type"] = "text/html; charset=UTF-8";
-      session.utilSetResponseBody(string.Format("Fiddler: the connection to '{0}' failed: {1}", authority, ex.Message));
-      FiddlerApplication.RaiseBeforeReturningError(session);
-      WriteResponse(client, session);
+      try
+      {
+        return new TcpClient(host, port);
+      }
+      catch (SocketException ex)
+      {
+        session.utilCreateResponseAndBypassServer();
+        session.responseCode = 502;
+        session.oResponse["Content-Type"] = "text/html; charset=UTF-8";
+        session.utilSetResponseBody(string.Format("Fiddler: the connection to '{0}' failed: {1}", authority, ex.Message));
+        FiddlerApplication.RaiseBeforeReturningError(session);
+        WriteResponse(client, session);
+        return null;
+      }
     }
 
     private static void Tunnel(Stream client, Session session)
     {
       var authority = session.fullUrl.Substring("http://".Length);
       var target = authority.Split(':');
-      TcpClient origin;
-      try
-      {
-        origin = new TcpClient(target[0], target.Length > 1 ? int.Parse(target[1]) : 443);
-      }
-      catch (SocketException ex)
-      {
-        ReturnBadGateway(client, session, authority, ex);
+      var origin = Connect(client, session, target[0], target.Length > 1 ? int.Parse(target[1]) : 443, authority);
+      if (origin == null)
         return;
-      }
 
       using (origin)
       {

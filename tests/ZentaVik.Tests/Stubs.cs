@@ -1,8 +1,8 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using ZalbeLio.Components.Theming;
+using ZalbeLio.Helpers;
 
 namespace ZentaVik.Tests
 {
@@ -22,23 +22,12 @@ namespace ZentaVik.Tests
                 Environment.SetEnvironmentVariable("PATH", netsh + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("NETSH_STUB_LOG", Log);
             File.WriteAllText(Log, "");
-            Run("mono", Path.Combine(Theming.AppPath, "TapAdapterStub.exe"));
+            HelperFunctions.ExecuteProcessAndGetResult("mono", Path.Combine(Theming.AppPath, "TapAdapterStub.exe"), false);
         }
 
         public static string[] Calls()
         {
             return File.ReadAllLines(Log).Select(l => l.Replace('\t', ' ')).ToArray();
-        }
-
-        public static string Run(string program, string arguments)
-        {
-            var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var process = Process.Start(info))
-            {
-                var output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
-            }
         }
     }
 }

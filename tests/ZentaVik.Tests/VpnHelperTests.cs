@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
 using Xunit;
+using ZalbeLio.Helpers;
 using ZentaVik.VPNServices;
 
 namespace ZentaVik.Tests
@@ -64,7 +65,7 @@ namespace ZentaVik.Tests
 
         static string[] Rules()
         {
-            return Stubs.Run("netsh", "advfirewall firewall show rule name=all").Split('\n')
+            return HelperFunctions.ExecuteProcessAndGetResult("netsh", "advfirewall firewall show rule name=all", false).Split('\n')
                 .Where(l => l.StartsWith("Rule Name:")).Select(l => l.Substring(10).Trim()).ToArray();
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Configuration;
 using System.Runtime.InteropServices;
 using System.Security.Authentication;
@@ -102,9 +103,12 @@ namespace ZentaVik.BrowserAnonymizer
       if (oSession.bBufferResponse)
       {
         oSession.utilDecodeResponse();
-        foreach (var filter in FilterList.Where(filter => filter.filterType == BaseFilterRule.FilterType.Content))
+        lock (FilterList)
         {
-          oSession.utilReplaceRegexInResponse(filter.Rule, string.Empty);
+          foreach (var filter in FilterList.Where(filter => filter.filterType == BaseFilterRule.FilterType.Content))
+          {
+            oSession.utilReplaceRegexInResponse(filter.Rule, string.Empty);
+          }
         }
       }
     }
@@ -129,7 +133,10 @@ namespace ZentaVik.BrowserAnonymizer
             {
               var redRule = new SimpleRedirectRule(string.Empty);
               redRule.ReadRule(xtr);
-              FilterList.Add(redRule);
+              lock (FilterList)
+              {
+                FilterList.Add(redRule);
+              }
             }
           }
         }
@@ -283,6 +290,8 @@ namespace ZentaVik.BrowserAnonymizer
     {
       if (FiddlerApplication.oProxy != null) FiddlerApplication.oProxy.Detach();
       FiddlerApplication.Shutdown();
+      FiddlerApplication.Log.OnLogString -= Log_OnLogString;
+      FiddlerApplication.BeforeReturningError -= FiddlerApplication_BeforeReturningError;
       RestoreProxySettings();
       IsActive = false;
     }
@@ -293,7 +302,7 @@ namespace ZentaVik.BrowserAnonymizer
       try
       {
         prefs = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings",true);
-        backup = Registry.CurrentUser.OpenSubKey(@"Software\ZentaVik\ProxyBackup", true);
+        backup = Registry.CurrentUser.CreateSubKey(@"Software\ZentaVik\ProxyBackup");
       }
       catch (Exception e)
       {
@@ -507,13 +516,16 @@ namespace ZentaVik.BrowserAnonymizer
         if (header.Name.Equals("User-Agent", StringComparison.CurrentCultureIgnoreCase)) oldUserAgent = header;
         var forceAdd=false;
         var forceRemove=false;
-        foreach (var filter in FilterList)
+        lock (FilterList)
         {
-          if (filter.filterType != BaseFilterRule.FilterType.Header) continue;
-          if (filter.HeaderMatchesRule(header))
+          foreach (var filter in FilterList)
           {
-            if (filter.filterPermission == BaseFilterRule.FilterPermission.Allow) forceAdd=true;
-            else forceRemove = true;
+            if (filter.filterType != BaseFilterRule.FilterType.Header) continue;
+            if (filter.HeaderMatchesRule(header))
+            {
+              if (filter.filterPermission == BaseFilterRule.FilterPermission.Allow) forceAdd=true;
+              else forceRemove = true;
+            }
           }
         }
 
@@ -545,7 +557,7 @@ namespace ZentaVik.BrowserAnonymizer
       }
       if (!aSession.isHTTPS || _mDecryptSsl)
       {
-        var text = string.Format(MBlockText, aSession.fullUrl);
+        var text = string.Format(MBlockText, WebUtility.HtmlEncode(aSession.fullUrl));
         aSession.utilCreateResponseAndBypassServer();
         aSession.responseCode = 200;
         aSession.oResponse["Content-Type"] = "text/html";
@@ -600,16 +612,19 @@ namespace ZentaVik.BrowserAnonymizer
 
     private void HandleRedirects(Session oSession)
     {
-      foreach (var filter in FilterList)
+      lock (FilterList)
       {
-        string newUri;
-
-        if (filter != null && filter.DoUrlRewrite(oSession, out newUri))
+        foreach (var filter in FilterList)
         {
-            oSession.utilCreateResponseAndBypassServer();
-          oSession.responseCode = 302;
-          oSession.oResponse.headers.Add("Location", newUri);
-          break;
+          string newUri;
+
+          if (filter != null && filter.DoUrlRewrite(oSession, out newUri))
+          {
+              oSession.utilCreateResponseAndBypassServer();
+            oSession.responseCode = 302;
+            oSession.oResponse.headers.Add("Location", newUri);
+            break;
+          }
         }
       }
     }

@@ -62,7 +62,7 @@ namespace ZentaVik.BrowserAnonymizer {
             if (this._mMatchRegEx != null && this._mMatchRegEx.IsMatch(aUriToMatch)) {
                 return this.IsIncludeFilter;
             } else {
-                return false;
+                return this._mMatchRegEx != null && !this.IsIncludeFilter;
             }
         }
 

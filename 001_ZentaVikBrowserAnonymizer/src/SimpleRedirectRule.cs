@@ -75,7 +75,7 @@ namespace ZentaVik.BrowserAnonymizer {
 
             while(aRule.Read()) {
 
-                if (aRule.Name.Equals("ruleset", StringComparison.CurrentCultureIgnoreCase))
+                if (aRule.NodeType == XmlNodeType.EndElement && aRule.Name.Equals("ruleset", StringComparison.CurrentCultureIgnoreCase))
                 {
                     break;
                 }

@@ -49,6 +49,15 @@ namespace ZentaVik.Tests
             Assert.Equal(1, Shared.FilterList.Count(f => f.filterType == BaseFilterRule.FilterType.Header));
             Assert.Equal(1, Shared.FilterList.Count(f => f.filterType == BaseFilterRule.FilterType.Content));
             Assert.Single(Shared.FilterList.OfType<SimpleRedirectRule>());
+
+            Shared.FilterList.Clear();
+            Shared.LoadFilterRulesFromString("~example");
+            Assert.True(Shared.IsBlockedUri("http://other.test/"));
+            Assert.False(Shared.IsBlockedUri("http://www.example.com/"));
+
+            string redirect;
+            Assert.True(new SimpleRedirectRule(Ruleset(80)).DoUrlRewrite(new Fiddler.Session("GET", "http://127.0.0.1/legacy/a.html"), out redirect));
+            Assert.Equal("http://127.0.0.1:80/modern/a.html", redirect);
         }
 
         static string ViaProxy(string request)
@@ -94,7 +103,7 @@ namespace ZentaVik.Tests
             try
             {
                 var url = "http://127.0.0.1:" + port;
-                Assert.Contains("has been blocked", ViaProxy("GET " + url + "/tracker.js HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
+                Assert.Contains("The URL " + url + "/tracker.js?q=&lt;b&gt; has been blocked", ViaProxy("GET " + url + "/tracker.js?q=<b> HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
 
                 var page = ViaProxy("GET " + url + "/page HTTP/1.1\r\nHost: 127.0.0.1\r\nUser-Agent: Original\r\nAccept-Language: de\r\nX-Tracking-Id: 7\r\n\r\n");
                 Assert.EndsWith("<p>hello  world</p>", page);
@@ -190,6 +199,17 @@ namespace ZentaVik.Tests
                 Assert.Equal("proxy.corp.example:3128", key.GetValue("ProxyServer"));
                 Assert.Equal(0, key.GetValue("ProxyEnable"));
             }
+
+            // the first backup, then what a protection that ended without StopProtection leaves
+            Shared.BackupProxySettings();
+            using (var key = Registry.CurrentUser.OpenSubKey(settings, true))
+            {
+                key.SetValue("ProxyServer", "127.0.0.1:8887");
+                key.SetValue("ProxyEnable", 1);
+            }
+            Shared.RestoreProxySettings();
+            using (var key = Registry.CurrentUser.OpenSubKey(settings))
+                Assert.Equal("proxy.corp.example:3128", key.GetValue("ProxyServer"));
         }
 
         [Fact]

@@ -144,6 +144,7 @@ namespace Gecko
     internal string Url { get; private set; }
     internal string Html { get; private set; }
     internal MimeInputStream Headers { get; private set; }
+    internal MimeInputStream PostData { get; private set; }
 
     public string DocumentTitle
     {
@@ -171,18 +172,19 @@ namespace Gecko
 
     public void Navigate(string aUrl, GeckoLoadFlags aFlags, string aReferrer, MimeInputStream aPostData, MimeInputStream aHeaders)
     {
-      Load(aUrl, string.Empty, aHeaders);
+      Load(aUrl, string.Empty, aHeaders, aPostData);
     }
 
     public void Stop()
     {
     }
 
-    private void Load(string aUrl, string aHtml, MimeInputStream aHeaders)
+    private void Load(string aUrl, string aHtml, MimeInputStream aHeaders, MimeInputStream aPostData = null)
     {
       Url = aUrl;
       Html = aHtml;
       Headers = aHeaders;
+      PostData = aPostData;
       Window = new GeckoWindow(aHtml);
       if (DocumentCompleted != null)
         DocumentCompleted(this, new GeckoDocumentCompletedEventArgs(new Uri(aUrl), Window));
@@ -243,9 +245,18 @@ namespace Gecko.IO
       return new MimeInputStream();
     }
 
+    internal byte[] Data { get; private set; }
+
+    public bool AddContentLength { get; set; }
+
     public void AddHeader(string aName, string aValue)
     {
       HeaderList.Add(new KeyValuePair<string, string>(aName, aValue));
+    }
+
+    public void SetData(byte[] aData)
+    {
+      Data = aData;
     }
   }
 }

@@ -71,6 +71,7 @@ namespace ZentaVik.Tests
             var file = Path.GetTempFileName();
             loaded.Local = "exported";
             loaded.ExportSettings(file);
+            Assert.DoesNotContain("exported", File.ReadAllText(file));
             var imported = new StoreSettings();
             Assert.True(imported.ImportSettings(file));
             Assert.Equal("changed", imported.Name);
@@ -147,6 +148,7 @@ namespace ZentaVik.Tests
                 Assert.True(form.ShowCaption);
                 form.ShowCaption = false;
                 Assert.False(form.ShowCaption);
+                Assert.NotEqual(0, BorderLessForm.GetWindowLong(form.Handle, -16) & 0x00040000);
                 form.LockFormSizing();
                 Assert.Equal(form.Size, form.MaximumSize);
             }
@@ -181,17 +183,21 @@ namespace ZentaVik.Tests
             Assert.Equal(BrowserEngine.Gecko, browser.BrowserEngine);
             browser.InitBrowserEngine();
 
-            browser.Navigate("http://example.invalid/page#x", "", null, "X-One: 1\nX-Two: 2");
+            browser.Navigate("http://example.invalid/page#x", "", Encoding.ASCII.GetBytes("a=1"), "X-One: 1\nX-Two: 2");
             var engine = Engine(browser);
             Assert.Equal("http://example.invalid/page?callmethod=5#x", engine.Url);
             Assert.Equal(new[] { "X-One", "X-Two" }, engine.Headers.HeaderList.Select(h => h.Key));
+            Assert.Equal("a=1", Encoding.ASCII.GetString(engine.PostData.Data));
 
             browser.ProcessCommand("close");
             Assert.Contains("data: \"close\"", engine.Html);
+            browser.ProcessCommand("say \"hi\" \\");
+            Assert.Contains("data: \"say \\\"hi\\\" \\\\\"", engine.Html);
 
             var parser = new JsonParser(new TestExecuter());
             parser.HandleFragment("#" + Uri.EscapeDataString("{\"func\":\"add\",\"params\":{\"a\":\"2\",\"b\":\"3\"},\"callback\":\"done\"}"), browser);
-            Assert.Equal("clientEventDispatcher(\"done\", 5);", Gecko.AutoJSContext.EvaluatedScripts.Last());
+            Assert.Equal("clientEventDispatcher(\"done\", \"5\");", Gecko.AutoJSContext.EvaluatedScripts.Last());
+            parser.HandleFragment("{\"func\":\"add\",\"callback\":\"done\"}", browser);
 
             int status = 0;
             browser.NavigateError += (s, e) => status = e.StatusCode;

@@ -20,7 +20,7 @@ namespace ZalbeLio.Logging
 			{
 			    var ret = Assembly.GetExecutingAssembly().GetName().CodeBase;
 			    if(ret.ToLower().StartsWith("file:"))
-			        ret = ret.Substring("file://".Length + 1, ret.Length- "file://".Length-1);
+			        ret = new Uri(ret).LocalPath;
 			    return ret.Replace("/", Path.DirectorySeparatorChar.ToString());
 			}
 		}

@@ -81,6 +81,8 @@ namespace ZalbeLio.Settings
             {
                 Debug.WriteLine("COULD NOT DELETE VALUE " + aSettingsValue + " " + ex.Message);
             }
+            if (lSettingsKey != null)
+                lSettingsKey.Close();
 
         }
         public RegistryKey GetSettingsKey(bool globalStore = false, bool readOnly = false)
@@ -182,6 +184,8 @@ namespace ZalbeLio.Settings
             {
                 try
                 {
+                    if (Attribute.IsDefined(lProp, typeof(NonExportableAttribute)))
+                        continue;
                     var lValue = lProp.GetValue(this, null);
                     if (lValue == null)
                         continue;
@@ -202,9 +206,8 @@ namespace ZalbeLio.Settings
                 }
             }
 
-            Stream lOutputFile = File.Open(outputSettingsFile, FileMode.Create);
-            lRoot.Save(lOutputFile);
-            lOutputFile.Close();
+            using (Stream lOutputFile = File.Open(outputSettingsFile, FileMode.Create))
+                lRoot.Save(lOutputFile);
         }
 
         public bool ImportSettings(string inputSettingsFile)
@@ -222,7 +225,7 @@ namespace ZalbeLio.Settings
             catch (Exception ex)
             {
                 Debug.WriteLine("COULD NOT IMPORT SETTING WITH MESSAGE " + ex.Message);
-
+                lInputFile.Close();
                 return false;
             }
 
@@ -540,7 +543,8 @@ namespace ZalbeLio.Settings
 
         public bool CanReadWriteGlobalScope()
         {
-            return GetSettingsKey(true, false) != null;
+            using (var lSettingsKey = GetSettingsKey(true, false))
+                return lSettingsKey != null;
         }
 
         public void SetGlobalScopeReadWriteable()

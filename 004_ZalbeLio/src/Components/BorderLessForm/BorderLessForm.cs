@@ -14,7 +14,7 @@ namespace ZalbeLio.Components.BorderLessForm {
 		private const int GWL_STYLE = (-16);
 		private const int WS_BORDER = 0x00800000;
 		private const int WS_SIZEBOX = 0x00040000;
-		private const int WS_CAPTION = 0x00840000;
+		private const int WS_CAPTION = 0x00C00000;
 
 		[DllImportAttribute("user32.dll", EntryPoint = "SendMessage")]
 		private static extern int SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);

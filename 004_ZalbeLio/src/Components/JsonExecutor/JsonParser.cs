@@ -105,7 +105,7 @@ namespace ZalbeLio.Components.JsonExecutor
                                 paramList.Add(callBackDelegate);
                                 continue;
                             }
-                            foreach (var o in token["params"])
+                            foreach (var o in token["params"] ?? new JObject())
                             {
                                 var prop = (JProperty) o;
                                 if (prop.Name.Equals(p.Name, StringComparison.InvariantCultureIgnoreCase))

@@ -12,6 +12,7 @@ namespace ZalbeLio.Components.MCWebBrowser
     DOWNLOAD_MIN = 0x00001000,
     ACTIVEX_MIN = 0x00001200,
     SCRIPT_MIN = 0x00001400,
+    SCRIPT_MAX = 0x000015ff,
     MAX = 0x00003fff
   }
 

@@ -2,6 +2,7 @@ using Gecko;
 using Gecko.DOM;
 using Gecko.Events;
 using Gecko.IO;
+using Newtonsoft.Json;
 using ZalbeLio.Helpers;
 using System;
 using System.ComponentModel;
@@ -170,6 +171,7 @@ namespace ZalbeLio.Components.MCWebBrowser
 
     protected override void Dispose(bool disposing)
     {
+      base.Dispose(disposing);
       if (disposing)
       {
         Interlocked.Decrement(ref MCWebBrowserGecko._mInstanceCounter);
@@ -185,7 +187,6 @@ namespace ZalbeLio.Components.MCWebBrowser
           }
         }
       }
-      base.Dispose(disposing);
     }
 
     private void _mGeckoWebBrowser_NSSError(object sender, GeckoNSSErrorEventArgs e)
@@ -254,14 +255,14 @@ namespace ZalbeLio.Components.MCWebBrowser
       if (this._GetBrowserEngine() == BrowserEngine.Gecko)
       {
         this.Navigate(string.Empty);
-        string html = "<!DOCTYPE html><html><head><script type='text/javascript'>window.onload= function() {var event = new MessageEvent('ProcessCommand',  { data: \"" + aCommand.Replace("{", "\\{").Replace("}", "\\}") + "\" }); document.dispatchEvent (event)}</script></head><body></body></html>";
+        string html = "<!DOCTYPE html><html><head><script type='text/javascript'>window.onload= function() {var event = new MessageEvent('ProcessCommand',  { data: " + JsonConvert.ToString(aCommand) + " }); document.dispatchEvent (event)}</script></head><body></body></html>";
         this._mGeckoWebBrowser.LoadHtml(html);
       }
       else
       {
         if (this._GetBrowserEngine() != BrowserEngine.InternetExplorer)
           return;
-        this._mMcWebBrowser.DocumentText = string.Format("<script>window.external.ProcessCommand(\"{0}\");</script>", (object) aCommand);
+        this._mMcWebBrowser.DocumentText = string.Format("<script>window.external.ProcessCommand({0});</script>", (object) JsonConvert.ToString(aCommand));
       }
     }
 
@@ -279,7 +280,7 @@ namespace ZalbeLio.Components.MCWebBrowser
           }
           string str = "";
           foreach (object obj in args)
-            str = !string.IsNullOrEmpty(str) ? str + ", " + obj : str + ", \"" + obj + "\"";
+            str = str + ", " + JsonConvert.SerializeObject(obj);
           string script = string.Format("{0}({1});", (object) aScriptName, (object) str.Trim(',', ' '));
           autoJsContext.EvaluateScript(script, (nsISupports) (object) this._mGeckoWebBrowser.Window.DomWindow, out result);
           return result;
@@ -317,6 +318,13 @@ namespace ZalbeLio.Components.MCWebBrowser
       {
         urlString = HelperFunctions.AddParameterToURL(urlString, "callmethod=5");
         MimeInputStream mimeInputStream = MimeInputStream.Create();
+        MimeInputStream postStream = null;
+        if (postData != null)
+        {
+          postStream = MimeInputStream.Create();
+          postStream.AddContentLength = true;
+          postStream.SetData(postData);
+        }
         this._mLastHeaders = MimeInputStream.Create();
         foreach (string str in additionalHeaders.Split(new char[1]{ '\n' }))
         {
@@ -326,7 +334,7 @@ namespace ZalbeLio.Components.MCWebBrowser
           mimeInputStream.AddHeader(strArray[0].Trim(), strArray[1].Trim());
           this._mLastHeaders.AddHeader(strArray[0].Trim(), strArray[1].Trim());
         }
-        this._mGeckoWebBrowser.Navigate(urlString, GeckoLoadFlags.BypassHistory, string.Empty, (MimeInputStream) null, mimeInputStream);
+        this._mGeckoWebBrowser.Navigate(urlString, GeckoLoadFlags.BypassHistory, string.Empty, postStream, mimeInputStream);
       }
       else
         this._mMcWebBrowser.Navigate(urlString, targetFrameName, postData, additionalHeaders);

@@ -73,7 +73,7 @@ namespace ZalbeLio.Components.MCWebBrowser
         bool flag = cbPolicy >= (uint) Marshal.SizeOf(typeof (int));
         URLPOLICY urlpolicy = (URLPOLICY) (flag ? Marshal.ReadInt32(pPolicy) : 0);
         Guid empty = cbContext >= (uint) Marshal.SizeOf(typeof (Guid)) ? (Guid) Marshal.PtrToStructure(pContext, typeof (Guid)) : Guid.Empty;
-        if (flag && (uint) urlaction >= UrlActionMin)
+        if (flag && urlaction >= URLACTION.SCRIPT_MIN && urlaction <= URLACTION.SCRIPT_MAX)
         {
           URLPOLICY urlpolicy1 = URLPOLICY.ALLOW;
           Marshal.WriteInt32(pPolicy, (int) urlpolicy1);
@@ -389,7 +389,10 @@ namespace ZalbeLio.Components.MCWebBrowser
     protected override void OnDocumentCompleted(WebBrowserDocumentCompletedEventArgs e)
     {
       if (this.Document != null)
+      {
+        this.Document.MouseDown -= new HtmlElementEventHandler(this.Document_MouseDown);
         this.Document.MouseDown += new HtmlElementEventHandler(this.Document_MouseDown);
+      }
       base.OnDocumentCompleted(e);
     }
 
@@ -429,7 +432,9 @@ namespace ZalbeLio.Components.MCWebBrowser
 
       public void NavigateError(object pDisp, ref object url, ref object frame, ref object statusCode, ref bool cancel)
       {
-        this._parent.OnNavigateError(new WebBrowserNavigateErrorEventArgs((string) url, (string) frame, (int) statusCode, cancel));
+        WebBrowserNavigateErrorEventArgs e = new WebBrowserNavigateErrorEventArgs((string) url, (string) frame, (int) statusCode, cancel);
+        this._parent.OnNavigateError(e);
+        cancel = e.Cancel;
       }
     }
   }

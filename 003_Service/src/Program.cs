@@ -37,14 +37,14 @@ namespace Service
                         {
                             if (!HelperFunctions.IsServiceInstalled("CGVPNCliService"))
                                 try { ManagedInstallerClass.InstallHelper(new[] { Assembly.GetExecutingAssembly().Location }); }
-                                catch (System.Exception ex) { Debug.WriteLine("COULD NOT INSTALL SERVICE " + ex.Message); }
+                                catch (System.Exception ex) { Console.Error.WriteLine("COULD NOT INSTALL SERVICE " + ex.Message); Environment.ExitCode = 1; }
                         }
                         break;
                     case "--uninstall":
                         {
                             if (HelperFunctions.IsServiceInstalled("CGVPNCliService"))
                                 try { ManagedInstallerClass.InstallHelper(new[] { "/u", Assembly.GetExecutingAssembly().Location }); }
-                                catch (System.Exception ex) { Debug.WriteLine("COULD NOT UNINSTALL SERVICE " + ex.Message); }
+                                catch (System.Exception ex) { Console.Error.WriteLine("COULD NOT UNINSTALL SERVICE " + ex.Message); Environment.ExitCode = 1; }
                         }
                         break;
                 }

@@ -257,6 +257,7 @@ namespace Service
                     catch (Exception ex)
                     {
                         System.Diagnostics.Debug.WriteLine("COULD NOT ADD NAMESERVER " + ex.Message);
+                        appKey.Close();
                         return false;
                     }
                 }

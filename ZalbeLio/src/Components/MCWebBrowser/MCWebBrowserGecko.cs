@@ -76,7 +76,7 @@ namespace ZalbeLio.Components.MCWebBrowser
         if (File.Exists(Path.Combine(this.GetXULRunnerDataPath(), "xul.dll")))
           return BrowserEngine.Gecko;
         if (this.GeckoMissing != null)
-          this.GeckoMissing((object) this, this.GetXULRunnerDataPath());
+          this.GeckoMissing(this, this.GetXULRunnerDataPath());
         return BrowserEngine.None;
       }
     }
@@ -103,22 +103,22 @@ namespace ZalbeLio.Components.MCWebBrowser
     {
       if (this._mGeckoWebBrowser != null)
       {
-        ((Control) this._mGeckoWebBrowser).Parent = (Control) null;
-        ((Component) this._mGeckoWebBrowser).Dispose();
-        this._mGeckoWebBrowser = (GeckoWebBrowser) null;
+        this._mGeckoWebBrowser.Parent = null;
+        this._mGeckoWebBrowser.Dispose();
+        this._mGeckoWebBrowser = null;
       }
       if (this._mMcWebBrowser != null)
       {
-        ((Control) this._mMcWebBrowser).Parent = (Control) null;
-        ((Component) this._mMcWebBrowser).Dispose();
-        this._mMcWebBrowser = (McWebBrowser) null;
+        this._mMcWebBrowser.Parent = null;
+        this._mMcWebBrowser.Dispose();
+        this._mMcWebBrowser = null;
       }
       switch (this.BrowserEngine)
       {
         case BrowserEngine.InternetExplorer:
           this._mMcWebBrowser = new McWebBrowser();
-          ((Control) this._mMcWebBrowser).Parent = (Control) this;
-          ((Control) this._mMcWebBrowser).Dock = DockStyle.Fill;
+          this._mMcWebBrowser.Parent = this;
+          this._mMcWebBrowser.Dock = DockStyle.Fill;
           this._mMcWebBrowser.IsWebBrowserContextMenuEnabled = this.IsWebBrowserContextMenuEnabled;
           this._mMcWebBrowser.OnProcessCommand += new ProcessCommandEvent(this._mMcWebBrowser_OnProcessCommand);
           this._mMcWebBrowser.ProgressChanged += new WebBrowserProgressChangedEventHandler(this._mMcWebBrowser_ProgressChanged);
@@ -129,16 +129,16 @@ namespace ZalbeLio.Components.MCWebBrowser
           if (!Xpcom.IsInitialized)
             Xpcom.Initialize(this.GetXULRunnerDataPath());
           this._mGeckoWebBrowser = new GeckoWebBrowser();
-          ((Control) this._mGeckoWebBrowser).Parent = (Control) this;
-          ((Control) this._mGeckoWebBrowser).Dock = DockStyle.Fill;
+          this._mGeckoWebBrowser.Parent = this;
+          this._mGeckoWebBrowser.Dock = DockStyle.Fill;
           this._mGeckoWebBrowser.NoDefaultContextMenu = !this.IsWebBrowserContextMenuEnabled;
           this.Navigate(string.Empty);
           this._mGeckoWebBrowser.NavigationError += new EventHandler<GeckoNavigationErrorEventArgs>(this._mGeckoWebBrowser_NavigationError);
           this._mGeckoWebBrowser.ProgressChanged += new EventHandler<GeckoProgressEventArgs>(this._mGeckoWebBrowser_ProgressChanged);
           this._mGeckoWebBrowser.DocumentCompleted += new EventHandler<GeckoDocumentCompletedEventArgs>(this._mGeckoWebBrowser_DocumentCompleted);
           this._mGeckoWebBrowser.NSSError += new EventHandler<GeckoNSSErrorEventArgs>(this._mGeckoWebBrowser_NSSError);
-          ((Control) this._mGeckoWebBrowser).DragEnter += new DragEventHandler(this._mGeckoWebBrowser_DragEnter);
-          ((Control) this._mGeckoWebBrowser).DragDrop += new DragEventHandler(this._mGeckoWebBrowser_DragDrop);
+          this._mGeckoWebBrowser.DragEnter += new DragEventHandler(this._mGeckoWebBrowser_DragEnter);
+          this._mGeckoWebBrowser.DragDrop += new DragEventHandler(this._mGeckoWebBrowser_DragDrop);
           this._mGeckoWebBrowser.JavascriptError += new GeckoWebBrowser.JavascriptErrorEventHandler(this._mGeckoWebBrowser_JavascriptError);
           this._mGeckoWebBrowser.AddMessageEventListener("ProcessCommand", new Action<string>(this._mMcWebBrowser_OnProcessCommand));
           break;
@@ -197,35 +197,31 @@ namespace ZalbeLio.Components.MCWebBrowser
     private void _mGeckoWebBrowser_DocumentCompleted(object sender, GeckoDocumentCompletedEventArgs e)
     {
       if (this.DocumentCompleted != null)
-        this.DocumentCompleted((object) this, new WebBrowserDocumentCompletedEventArgs(e.Uri));
-      GeckoElement documentElement = e.Window.Document.DocumentElement;
-      GeckoHtmlHtmlElement htmlElement = (object) documentElement as GeckoHtmlHtmlElement;
+        this.DocumentCompleted(this, new WebBrowserDocumentCompletedEventArgs(e.Uri));
+      GeckoHtmlHtmlElement htmlElement = e.Window.Document.DocumentElement as GeckoHtmlHtmlElement;
       if (htmlElement != null && htmlElement.InnerHtml.Contains("<body>INVALID OAUTH CREDENTIALS</body>") && this.NavigateError != null)
-      {
-        WebBrowserNavigateErrorEventArgs e1 = new WebBrowserNavigateErrorEventArgs(e.Uri.ToString(), "", 401, false);
-        this.NavigateError((object) this, e1);
-      }
+        this.NavigateError(this, new WebBrowserNavigateErrorEventArgs(e.Uri.ToString(), "", 401, false));
     }
 
     private void _mMcWebBrowser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
     {
       if (this.DocumentCompleted == null)
         return;
-      this.DocumentCompleted((object) this, e);
+      this.DocumentCompleted(this, e);
     }
 
     private void _mGeckoWebBrowser_ProgressChanged(object sender, GeckoProgressEventArgs e)
     {
       if (this.ProgressChanged == null)
         return;
-      this.ProgressChanged((object) this, new WebBrowserProgressChangedEventArgs(e.CurrentProgress, e.MaximumProgress));
+      this.ProgressChanged(this, new WebBrowserProgressChangedEventArgs(e.CurrentProgress, e.MaximumProgress));
     }
 
     private void _mMcWebBrowser_ProgressChanged(object sender, WebBrowserProgressChangedEventArgs e)
     {
       if (this.ProgressChanged == null)
         return;
-      this.ProgressChanged((object) this, e);
+      this.ProgressChanged(this, e);
     }
 
     private string GetXULRunnerDataPath()
@@ -262,7 +258,7 @@ namespace ZalbeLio.Components.MCWebBrowser
       {
         if (this._GetBrowserEngine() != BrowserEngine.InternetExplorer)
           return;
-        this._mMcWebBrowser.DocumentText = string.Format("<script>window.external.ProcessCommand({0});</script>", (object) JsonConvert.ToString(aCommand));
+        this._mMcWebBrowser.DocumentText = string.Format("<script>window.external.ProcessCommand({0});</script>", JsonConvert.ToString(aCommand));
       }
     }
 
@@ -275,14 +271,14 @@ namespace ZalbeLio.Components.MCWebBrowser
           string result = "";
           if (args == null)
           {
-            autoJsContext.EvaluateScript(aScriptName + "()", (nsISupports) (object) this._mGeckoWebBrowser.Window.DomWindow, out result);
+            autoJsContext.EvaluateScript(aScriptName + "()", (nsISupports) this._mGeckoWebBrowser.Window.DomWindow, out result);
             return result;
           }
-          string str = "";
-          foreach (object obj in args)
-            str = str + ", " + JsonConvert.SerializeObject(obj);
-          string script = string.Format("{0}({1});", (object) aScriptName, (object) str.Trim(',', ' '));
-          autoJsContext.EvaluateScript(script, (nsISupports) (object) this._mGeckoWebBrowser.Window.DomWindow, out result);
+          string arguments = "";
+          foreach (object arg in args)
+            arguments = arguments + ", " + JsonConvert.SerializeObject(arg);
+          string script = string.Format("{0}({1});", aScriptName, arguments.Trim(',', ' '));
+          autoJsContext.EvaluateScript(script, (nsISupports) this._mGeckoWebBrowser.Window.DomWindow, out result);
           return result;
         }
       }
@@ -290,13 +286,13 @@ namespace ZalbeLio.Components.MCWebBrowser
       {
         if (this._mMcWebBrowser != null)
           return this._mMcWebBrowser.InvokeScript(aScriptName, args);
-        return (object) null;
+        return null;
       }
     }
 
     public void InvokeScript(string aScriptName)
     {
-      this.InvokeScript(aScriptName, (object[]) null);
+      this.InvokeScript(aScriptName, null);
     }
 
     public void Navigate(string urlString)
@@ -317,7 +313,7 @@ namespace ZalbeLio.Components.MCWebBrowser
       if (this._GetBrowserEngine() == BrowserEngine.Gecko)
       {
         urlString = HelperFunctions.AddParameterToURL(urlString, "callmethod=5");
-        MimeInputStream mimeInputStream = MimeInputStream.Create();
+        MimeInputStream headerStream = MimeInputStream.Create();
         MimeInputStream postStream = null;
         if (postData != null)
         {
@@ -326,15 +322,15 @@ namespace ZalbeLio.Components.MCWebBrowser
           postStream.SetData(postData);
         }
         this._mLastHeaders = MimeInputStream.Create();
-        foreach (string str in additionalHeaders.Split(new char[1]{ '\n' }))
+        foreach (string line in additionalHeaders.Split('\n'))
         {
-          string[] strArray = str.Split(new char[1]{ ':' }, 2);
-          if (strArray.Length < 2)
+          string[] header = line.Split(new[] { ':' }, 2);
+          if (header.Length < 2)
             continue;
-          mimeInputStream.AddHeader(strArray[0].Trim(), strArray[1].Trim());
-          this._mLastHeaders.AddHeader(strArray[0].Trim(), strArray[1].Trim());
+          headerStream.AddHeader(header[0].Trim(), header[1].Trim());
+          this._mLastHeaders.AddHeader(header[0].Trim(), header[1].Trim());
         }
-        this._mGeckoWebBrowser.Navigate(urlString, GeckoLoadFlags.BypassHistory, string.Empty, postStream, mimeInputStream);
+        this._mGeckoWebBrowser.Navigate(urlString, GeckoLoadFlags.BypassHistory, string.Empty, postStream, headerStream);
       }
       else
         this._mMcWebBrowser.Navigate(urlString, targetFrameName, postData, additionalHeaders);
@@ -352,15 +348,14 @@ namespace ZalbeLio.Components.MCWebBrowser
     {
       if (this.NavigateError == null)
         return;
-      WebBrowserNavigateErrorEventArgs navigationErrorEventArgs = new WebBrowserNavigateErrorEventArgs(e.Uri, "", e.ErrorCode, false);
-      this.NavigateError((object) this, navigationErrorEventArgs);
+      this.NavigateError(this, new WebBrowserNavigateErrorEventArgs(e.Uri, "", e.ErrorCode, false));
     }
 
     private void _mMcWebBrowser_NavigateError(object sender, WebBrowserNavigateErrorEventArgs e)
     {
       if (this.NavigateError == null)
         return;
-      this.NavigateError((object) this, e);
+      this.NavigateError(this, e);
     }
 
     private void _mMcWebBrowser_OnProcessCommand(string aCommand)

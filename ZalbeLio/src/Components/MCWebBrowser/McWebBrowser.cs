@@ -58,7 +58,7 @@ namespace ZalbeLio.Components.MCWebBrowser
 
     int IInternetSecurityManager.GetSecurityId(string pwszUrl, IntPtr pbSecurityId, ref uint pcbSecurityId, ref uint dwReserved)
     {
-      if (pcbSecurityId < 512U)
+      if (pcbSecurityId < MAX_SIZE_SECURITY_ID)
         return -2146697199;
       Marshal.Copy(this.m_SecurityID, 0, pbSecurityId, MAX_SIZE_SECURITY_ID);
       pcbSecurityId = 9U;
@@ -70,13 +70,10 @@ namespace ZalbeLio.Components.MCWebBrowser
       try
       {
         URLACTION urlaction = (URLACTION) dwAction;
-        bool flag = cbPolicy >= (uint) Marshal.SizeOf(typeof (int));
-        URLPOLICY urlpolicy = (URLPOLICY) (flag ? Marshal.ReadInt32(pPolicy) : 0);
-        Guid empty = cbContext >= (uint) Marshal.SizeOf(typeof (Guid)) ? (Guid) Marshal.PtrToStructure(pContext, typeof (Guid)) : Guid.Empty;
-        if (flag && urlaction >= URLACTION.SCRIPT_MIN && urlaction <= URLACTION.SCRIPT_MAX)
+        bool hasPolicy = cbPolicy >= (uint) Marshal.SizeOf(typeof (int));
+        if (hasPolicy && urlaction >= URLACTION.SCRIPT_MIN && urlaction <= URLACTION.SCRIPT_MAX)
         {
-          URLPOLICY urlpolicy1 = URLPOLICY.ALLOW;
-          Marshal.WriteInt32(pPolicy, (int) urlpolicy1);
+          Marshal.WriteInt32(pPolicy, (int) URLPOLICY.ALLOW);
           return 0;
         }
       }
@@ -139,24 +136,24 @@ namespace ZalbeLio.Components.MCWebBrowser
 
     public int QueryService(ref Guid guidService, ref Guid riid, out IntPtr ppvObject)
     {
-      int num = -2147467262;
+      int result = -2147467262;
       ppvObject = IntPtr.Zero;
       if (guidService == typeof (IInternetSecurityManager).GUID)
       {
         ppvObject = Marshal.GetComInterfaceForObject(this, typeof (IInternetSecurityManager));
-        num = 0;
+        result = 0;
       }
       else if (guidService == typeof (IHttpSecurity).GUID)
       {
         ppvObject = Marshal.GetComInterfaceForObject(this, typeof (IHttpSecurity));
-        num = 0;
+        result = 0;
       }
       else if (guidService == typeof (IWindowForBindingUI).GUID)
       {
         ppvObject = Marshal.GetComInterfaceForObject(this, typeof (IWindowForBindingUI));
-        num = 0;
+        result = 0;
       }
-      return num;
+      return result;
     }
 
     int IDocHostUIHandler.ShowContextMenu(uint dwID, ref POINT pt, object pcmdtReserved, object pdispReserved)
@@ -263,16 +260,16 @@ namespace ZalbeLio.Components.MCWebBrowser
       this.ObjectForScripting = this;
       this.Navigating += new WebBrowserNavigatingEventHandler(this.McWebBrowser_Navigating);
       this.m_SecurityID = new byte[MAX_SIZE_SECURITY_ID];
-      this.m_SecurityID[0] = (byte) 104;
-      this.m_SecurityID[1] = (byte) 116;
-      this.m_SecurityID[2] = (byte) 116;
-      this.m_SecurityID[3] = (byte) 112;
-      this.m_SecurityID[4] = (byte) 58;
-      this.m_SecurityID[5] = (byte) 0;
-      this.m_SecurityID[6] = (byte) 3;
-      this.m_SecurityID[7] = (byte) 0;
-      this.m_SecurityID[8] = (byte) 0;
-      this.m_SecurityID[9] = (byte) 0;
+      this.m_SecurityID[0] = 104;
+      this.m_SecurityID[1] = 116;
+      this.m_SecurityID[2] = 116;
+      this.m_SecurityID[3] = 112;
+      this.m_SecurityID[4] = 58;
+      this.m_SecurityID[5] = 0;
+      this.m_SecurityID[6] = 3;
+      this.m_SecurityID[7] = 0;
+      this.m_SecurityID[8] = 0;
+      this.m_SecurityID[9] = 0;
       if (this.ActiveXInstance is IOleObject)
         ((IOleObject) this.ActiveXInstance).SetClientSite(this);
       this.AllowWebBrowserDrop = false;

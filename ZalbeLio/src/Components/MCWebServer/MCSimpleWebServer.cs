@@ -31,40 +31,37 @@ namespace ZalbeLio.Components.MCWebServer
 
     public void Run()
     {
-      ThreadPool.QueueUserWorkItem((WaitCallback) (o =>
+      ThreadPool.QueueUserWorkItem(o =>
       {
-        WaitCallback callback = null;
         Console.WriteLine("Webserver running...");
         try
         {
           while (this._listener.IsListening)
           {
-            if (callback == null)
-              callback = (WaitCallback) (c =>
+            ThreadPool.QueueUserWorkItem(c =>
+            {
+              HttpListenerContext httpListenerContext = c as HttpListenerContext;
+              try
               {
-                HttpListenerContext httpListenerContext = c as HttpListenerContext;
-                try
-                {
-                  string s = this._responderMethod(httpListenerContext);
-                  byte[] bytes = Encoding.UTF8.GetBytes(s);
-                  httpListenerContext.Response.ContentLength64 = (long) bytes.Length;
-                  httpListenerContext.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                }
-                catch
-                {
-                }
-                finally
-                {
-                  httpListenerContext.Response.OutputStream.Close();
-                }
-              });
-            ThreadPool.QueueUserWorkItem(callback, (object) this._listener.GetContext());
+                string response = this._responderMethod(httpListenerContext);
+                byte[] bytes = Encoding.UTF8.GetBytes(response);
+                httpListenerContext.Response.ContentLength64 = bytes.Length;
+                httpListenerContext.Response.OutputStream.Write(bytes, 0, bytes.Length);
+              }
+              catch
+              {
+              }
+              finally
+              {
+                httpListenerContext.Response.OutputStream.Close();
+              }
+            }, this._listener.GetContext());
           }
         }
         catch
         {
         }
-      }));
+      });
     }
 
     public void Stop()

@@ -138,10 +138,9 @@ namespace ZalbeLio.Settings
 
                 var lRawText = Encoding.UTF8.GetBytes(aString);
 
-                var lEncryptedStream = ProtectedData.Protect(lRawText, null, lScope);
+                var lEncryptedData = ProtectedData.Protect(lRawText, null, lScope);
 
-                string saveString = Convert.ToBase64String(lEncryptedStream);
-                return saveString;
+                return Convert.ToBase64String(lEncryptedData);
             }
             catch (CryptographicException)
             {
@@ -162,8 +161,8 @@ namespace ZalbeLio.Settings
 
                 var lRawData = Convert.FromBase64String(aString);
 
-                var decryptedStream = ProtectedData.Unprotect(lRawData, null, lScope);
-                return Encoding.UTF8.GetString(decryptedStream);
+                var lDecryptedData = ProtectedData.Unprotect(lRawData, null, lScope);
+                return Encoding.UTF8.GetString(lDecryptedData);
 
             }
             catch
@@ -289,10 +288,10 @@ namespace ZalbeLio.Settings
             return new string(chars);
         }
 
-        private void _saveSettings(bool safeGlobalStore)
+        private void _saveSettings(bool saveGlobalStore)
         {
 
-            var lSettingsKey = GetSettingsKey(safeGlobalStore,false);
+            var lSettingsKey = GetSettingsKey(saveGlobalStore,false);
             if (lSettingsKey == null)
                 return;
 
@@ -305,8 +304,8 @@ namespace ZalbeLio.Settings
                 {
 
                     if (Attribute.IsDefined(lProp, typeof(NonStoreableAttribute))) continue;
-                    if (Attribute.IsDefined(lProp, typeof(Global)) && !safeGlobalStore) continue;
-                    if (!Attribute.IsDefined(lProp, typeof(Global)) && safeGlobalStore) continue;
+                    if (Attribute.IsDefined(lProp, typeof(Global)) && !saveGlobalStore) continue;
+                    if (!Attribute.IsDefined(lProp, typeof(Global)) && saveGlobalStore) continue;
                     /* here eumerate custom properties e.g. lProp.Name)*/
 
                     try
@@ -329,7 +328,7 @@ namespace ZalbeLio.Settings
 
                         if (lProp.Name.StartsWith("ENC_", StringComparison.CurrentCultureIgnoreCase) /* is encrypted*/
                             || Attribute.IsDefined(lProp, typeof(Encrypted)))
-                            lValue = EncryptUserString(lValue, safeGlobalStore);
+                            lValue = EncryptUserString(lValue, saveGlobalStore);
 
                         if (Attribute.IsDefined(lProp, typeof(LargeAttribute)))
                             lSettingsKey.SetValue(lName, GetBytes(lValue), RegistryValueKind.Binary);

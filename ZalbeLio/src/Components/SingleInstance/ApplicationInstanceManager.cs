@@ -44,9 +44,9 @@ namespace ZalbeLio.Components.SingleInstance
       if (InstanceProxy.IsFirstInstance)
       {
         eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, eventName);
-        // Infinite timeout (-1) and executeOnlyOnce false keep the wait armed, so the callback
+        // An infinite timeout and executeOnlyOnce false keep the wait armed, so the callback
         // runs on every later launch, not just the first.
-        InstanceProxy.Handle = ThreadPool.RegisterWaitForSingleObject(eventWaitHandle, WaitOrTimerCallback, callback, -1, false);
+        InstanceProxy.Handle = ThreadPool.RegisterWaitForSingleObject(eventWaitHandle, WaitOrTimerCallback, callback, Timeout.Infinite, false);
         eventWaitHandle.Close();
         RegisterRemoteType(name);
       }

@@ -55,8 +55,7 @@ namespace ZalbeLio.Components.Theming
     {
       get
       {
-        string AppExeString = AppExe;
-        return Path.GetDirectoryName(AppExeString);
+        return Path.GetDirectoryName(AppExe);
       }
     }
 
@@ -148,8 +147,7 @@ namespace ZalbeLio.Components.Theming
       // here.
       if(File.Exists(IconPath))
       {
-        Icon customIcon = new Icon(IconPath);
-        return customIcon;
+        return new Icon(IconPath);
       }
       else
         return null;
@@ -163,8 +161,7 @@ namespace ZalbeLio.Components.Theming
       if(File.Exists(IconPath))
       {
         // Requests the size-by-size image from the icon file.
-        Icon customIcon = new Icon(IconPath, size, size);
-        return customIcon;
+        return new Icon(IconPath, size, size);
       }
       else
         return null;

@@ -126,7 +126,7 @@ namespace Service
         {
             if (GetConnectionStatus() == ConnectionStatus.NoConnection)
             {
-                Helpers.CorrectProtocollsForAdapter((bool)disableIpV6, "tap0901");
+                Helpers.CorrectProtocollsForAdapter((bool)disableIpV6, Helpers.TapV9ComponentId);
                 Helpers.ResetTcpIpStack();
             }
         }
@@ -165,17 +165,17 @@ namespace Service
         private void _mZentaVikCom_OnWhiteListHonstForConnectionLock(string aHostOrIp)
         {
             System.Diagnostics.Debug.WriteLine("TRYING TO ADD LIST " + aHostOrIp);
-            var s = HelperFunctions.ResolveIp(aHostOrIp, true);
+            var addresses = HelperFunctions.ResolveIp(aHostOrIp, true);
 
-            foreach (var hostOrIp in s)
-                if (!MLockIpExList.Contains(hostOrIp.ToString()))
+            foreach (var address in addresses)
+                if (!MLockIpExList.Contains(address.ToString()))
                 {
-                    System.Diagnostics.Debug.WriteLine(String.Format("ADDING {0} TO CONNECTION-WHITELIST", hostOrIp));
+                    System.Diagnostics.Debug.WriteLine(String.Format("ADDING {0} TO CONNECTION-WHITELIST", address));
 
-                    _mZentaVikCom.OnDebugDataAvailable(String.Format("ADDING {0} TO CONNECTION-WHITELIST", hostOrIp));
-                    MLockIpExList.Add(hostOrIp.ToString());
+                    _mZentaVikCom.OnDebugDataAvailable(String.Format("ADDING {0} TO CONNECTION-WHITELIST", address));
+                    MLockIpExList.Add(address.ToString());
 
-                    if (_mInternetLocked) _mFirewallHelper.AddExceptionV4(hostOrIp.ToString());
+                    if (_mInternetLocked) _mFirewallHelper.AddExceptionV4(address.ToString());
                 }
         }
 
@@ -183,24 +183,24 @@ namespace Service
         //in case we had a crash earlier
         private void RemoveOldNameServers()
         {
-            var adaptersEnum = Helpers.GetAllNetworkAdapters();
+            var adapterNames = Helpers.GetAllNetworkAdapters();
 
-            foreach (var s in adaptersEnum)
+            foreach (var adapterName in adapterNames)
             {
-                var ns = Helpers.GetNsForAdapter(s);
+                var ns = Helpers.GetNsForAdapter(adapterName);
 
                 if (ns.Contains("203.0.113.1") ||
                     ns.Contains("203.0.113.2") ||
                     ns.Contains("203.0.113.3"))
                 {
-                    Helpers.ChangeNsAndNotify(s, "203.0.113.4", "203.0.113.5");
+                    Helpers.ChangeNsAndNotify(adapterName, "203.0.113.4", "203.0.113.5");
                 }
             }
         }
 
         private void RevertAllNameServerChanges()
         {
-            var appKey = ((RegistrySettingsStorage)SettingsHolder.Settings).GetSettingsKey(true, false);
+            var appKey = SettingsHolder.Settings.GetSettingsKey(true, false);
 
             if (appKey != null)
             {
@@ -215,17 +215,17 @@ namespace Service
                     _mZentaVikCom.OnDebugDataAvailable(String.Format("COULD NOT REVERT NAMESERVERS, GOT REGISTRY EXCEPTION {0}", ex.Message));
                 }
 
-                foreach (var s in names)
+                foreach (var valueName in names)
                 {
-                    if (s.StartsWith("NS_"))
+                    if (valueName.StartsWith("NS_"))
                     {
-                        _mZentaVikCom.OnDebugDataAvailable(String.Format("REVERTING NAMESERVERS FOR CONNECTION {0}", s.Substring(3)));
+                        _mZentaVikCom.OnDebugDataAvailable(String.Format("REVERTING NAMESERVERS FOR CONNECTION {0}", valueName.Substring(3)));
 
-                        if (Helpers.ChangeNsAndNotify(s.Substring(3), appKey.GetValue(s, "").ToString(), String.Empty))
+                        if (Helpers.ChangeNsAndNotify(valueName.Substring(3), appKey.GetValue(valueName, "").ToString(), String.Empty))
                         {
                             try
                             {
-                                appKey.DeleteValue(s);
+                                appKey.DeleteValue(valueName);
                             }
                             catch (Exception ex)
                             {
@@ -242,7 +242,7 @@ namespace Service
         private bool ChangeNameServerForAdapter(NameServerChangeParams nsParams)
         {
             //get app-key
-            var appKey = ((RegistrySettingsStorage)SettingsHolder.Settings).GetSettingsKey(true, false);
+            var appKey = SettingsHolder.Settings.GetSettingsKey(true, false);
 
             if (appKey != null)
             {
@@ -304,7 +304,7 @@ namespace Service
                 if (Helpers.GetTapV9MediaStatus() == MediaStatus.Connected)
                     Helpers.SetAllTapStaticIp();
                 
-                ((RegistrySettingsStorage)SettingsHolder.Settings).SetGlobalScopeReadWriteable();
+                SettingsHolder.Settings.SetGlobalScopeReadWriteable();
             };
 
             ThreadPool.QueueUserWorkItem(callback);
@@ -455,11 +455,11 @@ namespace Service
             
             if (!String.IsNullOrEmpty(connectionParams.NameServer1))
             {
-                var adaptersEnum = Helpers.GetAllNetworkAdapters();
+                var adapterNames = Helpers.GetAllNetworkAdapters();
 
-                foreach (var s in adaptersEnum)
+                foreach (var adapterName in adapterNames)
                 {
-                    ChangeNameServerForAdapter(new NameServerChangeParams { AdapterNameToChange = s, NameServer1 = connectionParams.NameServer1, NameServer2 = connectionParams.NameServer2 });
+                    ChangeNameServerForAdapter(new NameServerChangeParams { AdapterNameToChange = adapterName, NameServer1 = connectionParams.NameServer1, NameServer2 = connectionParams.NameServer2 });
                 }
             }
             else _mZentaVikCom.OnDebugDataAvailable("WARNING: NO NameServer SET FOR THIS CONNECTION! SET AT LEAST NameServer1 IN CONNECTION PARAMS!");

@@ -18,7 +18,7 @@ namespace ZentaVik.VPNServices
         private const string NetworkClass = "{4D36E972-E325-11CE-BFC1-08002BE10318}";
         private const string NetworkClassKey = @"SYSTEM\CurrentControlSet\Control\Class\" + NetworkClass;
         private const string NetworkConnectionsKey = @"SYSTEM\CurrentControlSet\Control\Network\" + NetworkClass;
-        private const string TapV9ComponentId = "tap0901";
+        public const string TapV9ComponentId = "tap0901";
 
         // The address the "always connected" TAP adapter holds while no VPN is up, so that Windows
         // does not wait for a DHCP answer on it.

@@ -167,20 +167,20 @@ namespace ZentaVik.General
                 // Opens the product's key under HKEY_LOCAL_MACHINE read-only on every access; a
                 // missing key gives null, and the property then falls back to the empty string set
                 // just below.
-                var view = Registry.LocalMachine.OpenSubKey(RegPath, RegistryKeyPermissionCheck.ReadSubTree);
-                var uid = string.Empty;
-                if (view != null)
+                var key = Registry.LocalMachine.OpenSubKey(RegPath, RegistryKeyPermissionCheck.ReadSubTree);
+                var affiliateId = string.Empty;
+                if (key != null)
                 {
                     // A missing AffiliateID value also yields the empty-string default, so callers
                     // get an empty string rather than null when nothing is registered; a stored
                     // value of any type is turned into text with ToString.
-                    uid = view.GetValue("AffiliateID", string.Empty).ToString();
+                    affiliateId = key.GetValue("AffiliateID", string.Empty).ToString();
                     // The key handle is released right after the single read, because the next
                     // access opens a new one.
-                    view.Close();
+                    key.Close();
                 }
 
-                return uid;
+                return affiliateId;
             }
         }
 

@@ -51,9 +51,9 @@ namespace ZentaVik.General
         private string _mCid;
 
         /// <summary>
-        ///   The _ exepton list.
+        ///   The _m exception list.
         /// </summary>
-        private List<string> _ExeptionList;
+        private List<string> _mExceptionList;
 
         #endregion
 
@@ -384,12 +384,12 @@ namespace ZentaVik.General
             {
                 // Creates an empty list on demand, so the getter never returns null, even after
                 // the setter was given null.
-                return _ExeptionList ?? (_ExeptionList = new List<string>());
+                return _mExceptionList ?? (_mExceptionList = new List<string>());
             }
 
             set
             {
-                _ExeptionList = value;
+                _mExceptionList = value;
             }
         }
 

@@ -32,26 +32,26 @@ namespace ZentaVik.BrowserAnonymizer {
 
             if (this.MustMatchFullDomain) {
 
-                System.Uri u1, u2;
-                string Uri2 = this.Rule;
+                System.Uri matchUri, ruleUri;
+                string ruleUrl = this.Rule;
 
                 //reverse regex ...
 
-                Uri2 = Uri2.Replace("\\.", ".");
-                Uri2 = Uri2.Replace("\\?", "?");
-                Uri2 = Uri2.Replace("\\+", "+");
+                ruleUrl = ruleUrl.Replace("\\.", ".");
+                ruleUrl = ruleUrl.Replace("\\?", "?");
+                ruleUrl = ruleUrl.Replace("\\+", "+");
 
-                if (!Uri2.Contains("://"))
-                    Uri2 = "http://" + Uri2;
+                if (!ruleUrl.Contains("://"))
+                    ruleUrl = "http://" + ruleUrl;
 
                 if (!aUriToMatch.Contains("://"))
                     aUriToMatch = "http://" + aUriToMatch;
 
-                if (System.Uri.TryCreate(aUriToMatch, System.UriKind.Absolute, out u1) &&
-                    System.Uri.TryCreate(Uri2, System.UriKind.Absolute, out u2)) {
+                if (System.Uri.TryCreate(aUriToMatch, System.UriKind.Absolute, out matchUri) &&
+                    System.Uri.TryCreate(ruleUrl, System.UriKind.Absolute, out ruleUri)) {
 
-                    if (!u1.Host.Equals(u2.Host, System.StringComparison.InvariantCultureIgnoreCase) ||
-                        !u1.Port.Equals(u2.Port)) {
+                    if (!matchUri.Host.Equals(ruleUri.Host, System.StringComparison.InvariantCultureIgnoreCase) ||
+                        !matchUri.Port.Equals(ruleUri.Port)) {
 
                         return false;
                     }

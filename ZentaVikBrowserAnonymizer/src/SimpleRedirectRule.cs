@@ -179,18 +179,18 @@ namespace ZentaVik.BrowserAnonymizer {
 
                     foreach(DomainMatch dm in this._domainMatchList) {
 
-                        string tring = this.GetUriAsString(realUri);
+                        string uriString = this.GetUriAsString(realUri);
 
-                        if (dm.IsMatch(tring)) {
+                        if (dm.IsMatch(uriString)) {
 
                             //set the url to redirect as this is always the parameter.
-                            aUriToRedirectTo = tring;
+                            aUriToRedirectTo = uriString;
 
                             //do the search and replace ...
                             foreach (RedirectReplace rr in this._uriReplaces)
                                 aUriToRedirectTo = rr.DoReplace(aUriToRedirectTo);
 
-                            return !aUriToRedirectTo.Equals(tring, StringComparison.CurrentCultureIgnoreCase);
+                            return !aUriToRedirectTo.Equals(uriString, StringComparison.CurrentCultureIgnoreCase);
                         }
                     }
                 }
